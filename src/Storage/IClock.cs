@@ -1,0 +1,6 @@
+namespace Privevio.NicState.Storage;
+
+public interface IClock
+{
+    DateTimeOffset UtcNow { get; }
+}
