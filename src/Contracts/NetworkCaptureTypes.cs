@@ -90,3 +90,15 @@ public sealed record NicSnapshot
 
     public required SnapshotFamily6 Ipv6 { get; init; }
 }
+
+/// <summary>
+/// 状態取得の結果。見つからなかったNICは MissingNicIds に入る。
+/// </summary>
+public sealed record CaptureResult
+{
+    public required IReadOnlyList<NicSnapshot> Snapshots { get; init; }
+
+    public required IReadOnlyList<string> MissingNicIds { get; init; }
+
+    public required DateTimeOffset CapturedAt { get; init; }
+}

@@ -15,6 +15,26 @@ public sealed record MutationPlan
     public required List<MutationStep> Steps { get; init; }
     public bool IsEmpty => Steps.Count == 0;
 }
+/// <summary>
+/// 変更計画の1手順。Kind は <see cref="MutationKinds"/> の値で、種類ごとに使う項目だけを持つ。
+/// </summary>
+public sealed record MutationStep
+{
+    public required string Kind { get; init; }
+    public int? Family { get; init; }
+    public AddressSetting? Address { get; init; }
+    public RouteSetting? Route { get; init; }
+    public List<string>? Servers { get; init; }
+    public bool? Enabled { get; init; }
+    public string? AdminStatus { get; init; }
+    public string? ComponentId { get; init; }
+    public string? RouterDiscovery { get; init; }
+    public bool? ManagedAddress { get; init; }
+    public bool? OtherStateful { get; init; }
+    public bool? AutomaticMetric { get; init; }
+    /// <summary>自動メトリックのときは null。</summary>
+    public uint? InterfaceMetric { get; init; }
+}
 public sealed record MutationOutcome
 {
     public required bool Started { get; init; }

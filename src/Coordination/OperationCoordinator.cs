@@ -3,6 +3,7 @@ using Privevio.NicState.Storage;
 using Privevio.NicState.Comparison;
 using Privevio.NicState.Contracts;
 using Privevio.NicState.Json;
+using Privevio.NicState.Utilities;
 using Privevio.NicState.Validation;
 
 namespace Privevio.NicState.Coordination;
@@ -640,7 +641,7 @@ public sealed class OperationCoordinator
         return h with { Incidents = remaining };
     }
 
-    private static void Require(IReadOnlyList<string> errors, string what)
+    internal static void Require(IReadOnlyList<string> errors, string what)
     {
         if (errors.Count > 0) throw new OperationRejectedException(what + "が契約に合いません: " + string.Join("; ", errors));
     }
