@@ -88,6 +88,9 @@ public class CoordinatorTests
 
         Assert.Equal(handle.OperationRef, Assert.Single(unfinished).Ref);
         Assert.Contains("broken.json", Assert.Single(unreadable));
+        var other = _rig.Host.AddAdapter(Guid.NewGuid().ToString(), "別のNIC").NicId;
+        var otherRequest = _rig.Request(FinalIntents.Restore) with { NicIds = [other], ComparisonScope = new Dictionary<string, IReadOnlyList<string>> { [other] = Rig.Scope } };
+        await Assert.ThrowsAsync<OperationRejectedException>(() => restarted.PrepareAsync(otherRequest, None));
         var applied = await restarted.ApplyAsync(restarted.Reopen(unfinished[0].Ref), None);
         Assert.Equal(OperationStates.Active, applied.Handle.Operation.State);
     }
@@ -103,12 +106,12 @@ public class CoordinatorTests
             good with { NicIds = [.. Enumerable.Range(0, 33).Select(_ => Guid.NewGuid().ToString())] },
             good with { NicIds = [_rig.NicId.ToUpperInvariant()] },
             _rig.Request(FinalIntents.Keep),
-            _rig.Request(FinalIntents.Keep, key: "bad/key"),
             good with { NicIds = [Guid.NewGuid().ToString()] },
             good with { ComparisonScope = new Dictionary<string, IReadOnlyList<string>>() },
         ];
         foreach (var request in bad)
-            await Assert.ThrowsAnyAsync<Exception>(() => _coordinator.PrepareAsync(request, None));
+            await Assert.ThrowsAsync<OperationRejectedException>(() => _coordinator.PrepareAsync(request, None));
+        await Assert.ThrowsAsync<ArgumentException>(() => _coordinator.PrepareAsync(_rig.Request(FinalIntents.Keep, key: "bad/key"), None));
 
         var nic = _rig.Host.Snapshot(_rig.NicId);
         _rig.Host.Replace(nic with { Ipv4 = nic.Ipv4 with { Ip = nic.Ipv4.Ip with { Dhcp = Item<bool>.Unknown("取得失敗") } } });
