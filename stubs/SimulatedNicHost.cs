@@ -139,15 +139,16 @@ public sealed class SimulatedNicHost(string pcId)
             var c = change(new(ip.Dhcp, ip.ManualAddresses, ip.ManualRoutes, ip.AutomaticMetric, ip.InterfaceMetric));
             return s with { Ipv4 = s.Ipv4 with { Ip = ip with { Dhcp = c.Dhcp, ManualAddresses = c.Addresses, ManualRoutes = c.Routes, AutomaticMetric = c.AutomaticMetric, InterfaceMetric = c.InterfaceMetric } } };
         }
+        if (step.Family != 6)
+            throw new InvalidOperationException("アドレス系統 " + step.Family + " は扱えません");
         return WithIp6(s, ip =>
         {
             var c = change(new(ip.Dhcp, ip.ManualAddresses, ip.ManualRoutes, ip.AutomaticMetric, ip.InterfaceMetric));
             return ip with { Dhcp = c.Dhcp, ManualAddresses = c.Addresses, ManualRoutes = c.Routes, AutomaticMetric = c.AutomaticMetric, InterfaceMetric = c.InterfaceMetric };
-        }, step.Family);
+        });
     }
 
-    private static NicSnapshot WithIp6(NicSnapshot s, Func<SnapshotIp6, SnapshotIp6> change, int? family = 6)
-        => family == 6 ? s with { Ipv6 = s.Ipv6 with { Ip = change(s.Ipv6.Ip) } } : throw new InvalidOperationException("アドレス系統 " + family + " は扱えません");
+    private static NicSnapshot WithIp6(NicSnapshot s, Func<SnapshotIp6, SnapshotIp6> change) => s with { Ipv6 = s.Ipv6 with { Ip = change(s.Ipv6.Ip) } };
 
     private static NicSnapshot WithDns(NicSnapshot s, MutationStep step, Func<SnapshotDns, SnapshotDns> change) => step.Family switch
     {
