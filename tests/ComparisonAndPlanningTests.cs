@@ -12,8 +12,6 @@ public class StateComparerTests
     private static FieldOutcome Outcome(NicSnapshot expected, NicSnapshot actual, string field)
         => Comparer.Compare(expected, actual, [field]).Fields.Single().Outcome;
 
-    private static NicSnapshot WithIp4(NicSnapshot s, Func<SnapshotIp4, SnapshotIp4> change) => s with { Ipv4 = s.Ipv4 with { Ip = change(s.Ipv4.Ip) } };
-
     [Fact]
     public void Compare_reports_each_field_mode_changes_as_mismatch_and_values_as_drift()
     {
@@ -62,8 +60,6 @@ public class StateComparerTests
 public class MutationPlannerTests
 {
     private static readonly string[] All = [.. ComparisonFields.All];
-
-    private static NicSnapshot WithIp4(NicSnapshot s, Func<SnapshotIp4, SnapshotIp4> change) => s with { Ipv4 = s.Ipv4 with { Ip = change(s.Ipv4.Ip) } };
 
     private static List<string> Kinds(NicSnapshot actual, NicSnapshot target, params string[] fields)
         => MutationPlanner.Plan("op", actual, target, fields.Length == 0 ? All : fields).Steps.Select(s => s.Kind).ToList();

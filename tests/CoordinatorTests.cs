@@ -113,8 +113,7 @@ public class CoordinatorTests
             await Assert.ThrowsAsync<OperationRejectedException>(() => _coordinator.PrepareAsync(request, None));
         await Assert.ThrowsAsync<ArgumentException>(() => _coordinator.PrepareAsync(_rig.Request(FinalIntents.Keep, key: "bad/key"), None));
 
-        var nic = _rig.Host.Snapshot(_rig.NicId);
-        _rig.Host.Replace(nic with { Ipv4 = nic.Ipv4 with { Ip = nic.Ipv4.Ip with { Dhcp = Item<bool>.Unknown("取得失敗") } } });
+        _rig.Host.Replace(Rig.WithIp4(_rig.Host.Snapshot(_rig.NicId), ip => ip with { Dhcp = Item<bool>.Unknown("取得失敗") }));
         var error = await Assert.ThrowsAsync<OperationRejectedException>(() => _coordinator.PrepareAsync(good, None));
         Assert.Contains(ComparisonFields.Ipv4Dhcp, error.Message);
         Assert.Empty(_coordinator.DetectUnfinished().Unfinished);
@@ -124,8 +123,7 @@ public class CoordinatorTests
     public async Task Outside_change_after_prepare_refuses_the_apply()
     {
         var handle = await _coordinator.PrepareAsync(_rig.Request(FinalIntents.Restore), None);
-        var nic = _rig.Host.Snapshot(_rig.NicId);
-        _rig.Host.Replace(nic with { Ipv4 = nic.Ipv4 with { Ip = nic.Ipv4.Ip with { ManualAddresses = Item<List<AddressSetting>>.Known([Rig.Address("192.0.2.99")]) } } });
+        _rig.Host.Replace(Rig.WithIp4(_rig.Host.Snapshot(_rig.NicId), ip => ip with { ManualAddresses = Item<List<AddressSetting>>.Known([Rig.Address("192.0.2.99")]) }));
 
         await Assert.ThrowsAsync<OperationRejectedException>(() => _coordinator.ApplyAsync(handle, None));
         Assert.Equal(OperationStates.Prepared, _coordinator.Reopen(handle.OperationRef).Operation.State);

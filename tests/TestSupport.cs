@@ -50,6 +50,8 @@ internal sealed class Rig
         Bridge = Item<BridgeMembership>.Known(new BridgeMembership { BridgeId = "br0", MemberNicIds = [s.NicId] }),
     };
 
+    public static NicSnapshot WithIp4(NicSnapshot s, Func<SnapshotIp4, SnapshotIp4> change) => s with { Ipv4 = s.Ipv4 with { Ip = change(s.Ipv4.Ip) } };
+
     public static string[] BridgeScope => [.. Scope, ComparisonFields.Bridge];
 
     public static AddressSetting Address(string address, int prefix = 24) => new() { Address = address, PrefixLength = prefix, SkipAsSource = false };
