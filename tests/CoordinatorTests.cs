@@ -72,6 +72,7 @@ public class CoordinatorTests
 
         var reset = await _coordinator.ApplyAsync(await _coordinator.PrepareAsync(_rig.Request(FinalIntents.Reset, build: s => Rig.Fresh(s.NicId)), None), None);
         Assert.Equal(OperationStates.VerifiedKeep, reset.Handle.Operation.State);
+        Assert.Throws<OperationRejectedException>(() => _coordinator.RegisterKeepPurposeKey(reset.Handle, "x"));
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(_rig.Store.Layout.ResolveInside(Layout.KeepRef(_rig.PcId, _rig.NicId, "office")))!));
         Assert.Equal(FinalIntents.Reset, Assert.IsType<CurrentRecord>(StrictJson.ParseRecord(_rig.Store.Read(Layout.CurrentLatestRef(_rig.PcId, _rig.NicId)))).FinalIntent);
     }
