@@ -110,11 +110,11 @@ public sealed class SimulatedNicHost(string pcId)
             InterfaceMetric = step.InterfaceMetric is uint metric ? Item<uint>.Known(metric) : ip.InterfaceMetric,
         }),
         // 自動取得へ戻すと固定のサーバー一覧は消える。
-        MutationKinds.SetDnsAuto => WithDns(s, step, dns => new SnapshotDns
+        MutationKinds.SetDnsAuto => WithDns(s, step, new SnapshotDns
         {
             Assignment = Item<string>.Known(DnsAssignments.Auto), Servers = Item<List<string>>.Known([]),
         }),
-        MutationKinds.SetDnsStatic => WithDns(s, step, dns => new SnapshotDns
+        MutationKinds.SetDnsStatic => WithDns(s, step, new SnapshotDns
         {
             Assignment = Item<string>.Known(DnsAssignments.Static), Servers = Item<List<string>>.Known([.. step.Servers!]),
         }),
@@ -150,10 +150,10 @@ public sealed class SimulatedNicHost(string pcId)
 
     private static NicSnapshot WithIp6(NicSnapshot s, Func<SnapshotIp6, SnapshotIp6> change) => s with { Ipv6 = s.Ipv6 with { Ip = change(s.Ipv6.Ip) } };
 
-    private static NicSnapshot WithDns(NicSnapshot s, MutationStep step, Func<SnapshotDns, SnapshotDns> change) => step.Family switch
+    private static NicSnapshot WithDns(NicSnapshot s, MutationStep step, SnapshotDns dns) => step.Family switch
     {
-        4 => s with { Ipv4 = s.Ipv4 with { Dns = change(s.Ipv4.Dns) } },
-        6 => s with { Ipv6 = s.Ipv6 with { Dns = change(s.Ipv6.Dns) } },
+        4 => s with { Ipv4 = s.Ipv4 with { Dns = dns } },
+        6 => s with { Ipv6 = s.Ipv6 with { Dns = dns } },
         _ => throw new InvalidOperationException("アドレス系統 " + step.Family + " は扱えません"),
     };
 }
