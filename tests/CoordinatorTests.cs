@@ -2,6 +2,7 @@ using Privevio.NicState.Contracts;
 using Privevio.NicState.Coordination;
 using Privevio.NicState.Json;
 using Privevio.NicState.Storage;
+using Privevio.NicState.Stubs;
 
 namespace Privevio.NicState.Tests;
 
@@ -151,6 +152,28 @@ public class CoordinatorTests
         Assert.Empty(restored.Handle.Incidents);
         Assert.False(_rig.Store.Exists(Layout.IncidentRef(_rig.PcId, incident.IssueId)));
         Assert.True(Ipv4.Dhcp);
+    }
+
+    [Fact]
+    public async Task A_field_unreadable_after_the_change_is_recorded_as_unknown_state()
+    {
+        var coordinator = _rig.Coordinator(executor: new LeavesDhcpUnreadable(_rig.Host));
+        var applied = await coordinator.ApplyAsync(await coordinator.PrepareAsync(_rig.Request(FinalIntents.Restore), None), None);
+
+        Assert.Equal(OperationStates.Attention, applied.Handle.Operation.State);
+        Assert.Equal(IncidentCauses.UnknownState, Assert.Single(applied.Handle.Incidents).Cause);
+        Assert.Contains(ComparisonFields.Ipv4Dhcp, applied.Message);
+    }
+
+    /// <summary>変更を当てたあと、IPv4 の DHCP を読めない状態にする実行役。</summary>
+    private sealed class LeavesDhcpUnreadable(SimulatedNicHost host) : IMutationExecutor
+    {
+        public async Task<MutationOutcome> ExecuteAsync(MutationPlan plan, CancellationToken userCancel, TimeSpan terminationGrace)
+        {
+            var outcome = await host.ExecuteAsync(plan, userCancel, terminationGrace);
+            host.Replace(Rig.WithIp4(host.Snapshot(plan.NicId), ip => ip with { Dhcp = Item<bool>.Unknown("読めない") }));
+            return outcome;
+        }
     }
 
     [Fact]

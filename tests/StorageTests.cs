@@ -61,6 +61,7 @@ public class StorageTests
 
         Assert.Throws<ArgumentException>(() => Layout.OperationRef(_rig.PcId.ToUpperInvariant(), Guid.NewGuid().ToString()));
         Assert.Throws<ArgumentException>(() => Layout.KeepRef(_rig.PcId, _rig.NicId, "a/b"));
+        Assert.Throws<ArgumentException>(() => Layout.KeepRef(_rig.PcId, _rig.NicId, "office\n"));
         Assert.Throws<ArgumentException>(() => new StorageLayout("relative/base"));
     }
 

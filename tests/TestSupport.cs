@@ -24,7 +24,7 @@ internal sealed class Rig
         Store = new FileRecordStore(new StorageLayout(Dir));
     }
 
-    public OperationCoordinator Coordinator(bool withVerifier = true) => new(Store, Host, Host, new StateComparer(), new LocalRegistrationLock(),
+    public OperationCoordinator Coordinator(bool withVerifier = true, IMutationExecutor? executor = null) => new(Store, Host, executor ?? Host, new StateComparer(), new LocalRegistrationLock(),
         new SystemClock(), new GuidIdSource(), Host, ToolIds.HikariDenwaNicManager, "1.0.0", withVerifier ? Host : null)
     { VerifyInterval = TimeSpan.FromMilliseconds(10) };
 

@@ -552,7 +552,10 @@ public sealed class OperationCoordinator
         {
             var x = a.Snapshots.FirstOrDefault(s => s.NicId == nic);
             var y = b.Snapshots.FirstOrDefault(s => s.NicId == nic);
-            if (x is null || y is null || !_comparer.Compare(x, y, Scope(h, nic)).AllMatch) return false;
+            // A field that neither capture could read also agrees, so the comparison can report it
+            // as unknown instead of waiting out the window.
+            if (x is null || y is null || _comparer.Compare(x, y, Scope(h, nic)).Problems
+                .Any(p => SnapshotFields.IsKnown(x, p.Field) || SnapshotFields.IsKnown(y, p.Field))) return false;
         }
         return true;
     }

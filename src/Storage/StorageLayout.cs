@@ -55,8 +55,9 @@ public sealed class StorageLayout
     {
         RequireUuid(pcId, nameof(pcId));
         RequireUuid(nicId, nameof(nicId));
-        // At most 80 characters and no slash, so the key stays a single file name.
-        if (!Regex.IsMatch(purposeKey, "^[A-Za-z0-9_.-]{1,80}$"))
+        // At most 80 characters and no slash, so the key stays a single file name. \z, unlike $,
+        // also refuses a trailing newline.
+        if (!Regex.IsMatch(purposeKey, @"^[A-Za-z0-9_.-]{1,80}\z"))
             throw new ArgumentException("用途キーが不正", nameof(purposeKey));
         return $"{CurrentDir}/{pcId}/{nicId}/{KeepSubDir}/{purposeKey}.json";
     }
