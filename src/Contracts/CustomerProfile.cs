@@ -5,7 +5,7 @@ namespace Privevio.NicState.Contracts;
 
 /// <summary>
 /// NIC IP変更（顧客指定プロファイル・P-1 DTO）。docs/spec.md §6.2.2。
-/// T04 カタログ/CustomerProfile.json を正本とする。フィールド順は §6.2.2 の表の順に固定する
+/// カタログ/CustomerProfile.json を正本とする。フィールド順は §6.2.2 の表の順に固定する
 /// （System.Text.Json は既定でプロパティ宣言順に書くため、宣言順がそのまま既定のシリアライズ順になる）。
 /// 属性 <see cref="JsonPropertyOrderAttribute"/> は、シリアライザ委譲時にも同じ順になるよう明示する。
 /// </summary>
@@ -39,11 +39,11 @@ public sealed record CustomerProfile
     [JsonPropertyOrder(6)]
     public required string SiteDisplayName { get; init; }
 
-    /// <summary>利用用途（§4.4 表 E）。<see cref="Purposes"/> の列挙値であることを検査する責務は後続の検査側（T24 手順 2.1.1）。</summary>
+    /// <summary>利用用途（§4.4 表 E）。<see cref="Purposes"/> の列挙値であることを検査する責務は後続の検査側。</summary>
     [JsonPropertyOrder(7)]
     public required string Purpose { get; init; }
 
-    /// <summary>NIC 作業上の役割（§4.4 表 E）。<see cref="NicRoles"/> の列挙値であることを検査する責務は後続の検査側（T24 手順 2.1.1）。</summary>
+    /// <summary>NIC 作業上の役割（§4.4 表 E）。<see cref="NicRoles"/> の列挙値であることを検査する責務は後続の検査側。</summary>
     [JsonPropertyOrder(8)]
     public required string NicRole { get; init; }
 
