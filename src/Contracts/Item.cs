@@ -136,7 +136,7 @@ public sealed class ItemConverterFactory : JsonConverterFactory
                     if (hasValue)
                         throw new JsonException($"{status}の項目にvalueは持たせられません(未取得をfalseや空で捏造しない)。");
                     // The length is counted in UTF-16 chars, so the limit is 1 to 256 chars.
-                    if (string.IsNullOrEmpty(reason) || reason!.Length > 256)
+                    if (string.IsNullOrEmpty(reason) || reason!.Length > ContractLimits.MaxReasonLength)
                         throw new JsonException($"{status}の項目にはreason(1〜256文字)が必要です。");
                     return new Item<T> { Status = status!, Reason = reason };
             }

@@ -104,7 +104,7 @@ public sealed class OperationCoordinator
     {
         if (!FinalIntents.IsValid(request.FinalIntent)) throw new OperationRejectedException("最終意図が不正です");
         // One to 32 NICs are allowed.
-        if (request.NicIds.Count == 0 || request.NicIds.Count > 32) throw new OperationRejectedException("対象NICの数が不正です");
+        if (request.NicIds.Count == 0 || request.NicIds.Count > ContractLimits.MaxTargetNics) throw new OperationRejectedException("対象NICの数が不正です");
         if (request.NicIds.Any(id => !RecordValidator.IsUuid(id))) throw new OperationRejectedException("対象NICは小文字UUIDで指定してください");
         if (request.FinalIntent == "keep" && string.IsNullOrEmpty(request.KeepPurposeKey))
             throw new OperationRejectedException("keep には用途キーが必要です");
@@ -147,7 +147,7 @@ public sealed class OperationCoordinator
 
         var restore = new RestoreRecord
         {
-            SchemaVersion = "1.0.0", RecordId = _ids.NewId(), PcId = pc, OperationId = opId,
+            SchemaVersion = ContractVersion.Current, RecordId = _ids.NewId(), PcId = pc, OperationId = opId,
             Revision = 1, UpdatedAt = now, Kind = "restore", ToolId = _toolId, ToolVersion = _toolVersion,
             CapturedAt = UtcStamp.Format(capture.CapturedAt),
             Snapshots = request.NicIds.Select(id => byId[id]).ToList(),
@@ -167,7 +167,7 @@ public sealed class OperationCoordinator
         var expected = request.NicIds.Select(id => request.BuildExpected(byId[id])).ToList();
         var operation = new OperationRecord
         {
-            SchemaVersion = "1.0.0", RecordId = _ids.NewId(), PcId = pc, OperationId = opId,
+            SchemaVersion = ContractVersion.Current, RecordId = _ids.NewId(), PcId = pc, OperationId = opId,
             Revision = 1, UpdatedAt = now, Kind = "operation", State = "prepared",
             TargetNicIds = new List<string>(request.NicIds), RestoreRef = restoreRef, FinalIntent = request.FinalIntent,
             CreatedAt = now, IssueIds = new List<string>(), ExpectedSnapshots = expected,
@@ -625,7 +625,7 @@ public sealed class OperationCoordinator
         // current and keep records for a NIC carry different ids.
         return new CurrentRecord
         {
-            SchemaVersion = "1.0.0", RecordId = _ids.NewId(), PcId = h.Operation.PcId,
+            SchemaVersion = ContractVersion.Current, RecordId = _ids.NewId(), PcId = h.Operation.PcId,
             OperationId = h.Operation.OperationId, Revision = 1, UpdatedAt = now, Kind = "current",
             FinalIntent = h.Operation.FinalIntent, VerifiedAt = now, Snapshot = actual,
             ToolId = _toolId, ToolVersion = _toolVersion,
