@@ -48,8 +48,7 @@ public sealed class ItemConverterFactory : JsonConverterFactory
         // Item<T> has exactly one generic argument, so a converter is built per closed type, e.g.
         // Item<Lifetime> gets ItemConverter<Lifetime>.
         var valueType = typeToConvert.GetGenericArguments()[0];
-        var converter = (JsonConverter)Activator.CreateInstance(typeof(ItemConverter<>).MakeGenericType(valueType))!;
-        return converter;
+        return (JsonConverter)Activator.CreateInstance(typeof(ItemConverter<>).MakeGenericType(valueType))!;
     }
 
     private sealed class ItemConverter<T> : JsonConverter<Item<T>>
@@ -136,7 +135,7 @@ public sealed class ItemConverterFactory : JsonConverterFactory
                     if (hasValue)
                         throw new JsonException($"{status}の項目にvalueは持たせられません(未取得をfalseや空で捏造しない)。");
                     // The length is counted in UTF-16 chars, so the limit is 1 to 256 chars.
-                    if (string.IsNullOrEmpty(reason) || reason!.Length > ContractLimits.MaxReasonLength)
+                    if (string.IsNullOrEmpty(reason) || reason.Length > ContractLimits.MaxReasonLength)
                         throw new JsonException($"{status}の項目にはreason(1〜256文字)が必要です。");
                     return new Item<T> { Status = status!, Reason = reason };
             }

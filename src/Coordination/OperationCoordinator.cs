@@ -156,13 +156,13 @@ public sealed class OperationCoordinator
         var namer = new RestoreFileNamer(_store, _clock);
         // The restore record is published and read back before the operation record refers to it.
         string restoreRef = namer.Publish(pc, _toolId,
-            _ => StrictJson.SerializeToBytes(restore)).Item1;
+            _ => StrictJson.SerializeToBytes(restore)).RelativeRef;
         // 公開後に読み戻して記録内容を照合する。
         var back = StrictJson.ParseRecord(_store.Read(restoreRef)) as RestoreRecord
-            ?? throw new Storage.StorageException("復元記録の読戻しに失敗");
+            ?? throw new StorageException("復元記録の読戻しに失敗");
         // The read-back check covers only RecordId.
         if (back.RecordId != restore.RecordId)
-            throw new Storage.StorageException("復元記録の読戻し内容が一致しません");
+            throw new StorageException("復元記録の読戻し内容が一致しません");
 
         var expected = request.NicIds.Select(id => request.BuildExpected(byId[id])).ToList();
         var operation = new OperationRecord
@@ -445,8 +445,8 @@ public sealed class OperationCoordinator
     {
         // Keys combine StateComparer.Normalize output with every other listed setting, so two
         // entries match only when all parts agree.
-        string Address(AddressSetting a) => $"{Comparison.StateComparer.Normalize(a.Address)}/{a.PrefixLength}/{a.SkipAsSource}";
-        string Route(RouteSetting r) => $"{Comparison.StateComparer.Normalize(r.Destination)}/{r.PrefixLength}/{Comparison.StateComparer.Normalize(r.NextHop)}/{r.Store}/{r.Metric}/{r.Publish}/{r.ValidLifetimeSeconds}/{r.PreferredLifetimeSeconds}";
+        string Address(AddressSetting a) => $"{StateComparer.Normalize(a.Address)}/{a.PrefixLength}/{a.SkipAsSource}";
+        string Route(RouteSetting r) => $"{StateComparer.Normalize(r.Destination)}/{r.PrefixLength}/{StateComparer.Normalize(r.NextHop)}/{r.Store}/{r.Metric}/{r.Publish}/{r.ValidLifetimeSeconds}/{r.PreferredLifetimeSeconds}";
         return field switch
         {
             "ipv4/ip/manualAddresses" => SetBounded(original.Ipv4.Ip.ManualAddresses, target.Ipv4.Ip.ManualAddresses, actual.Ipv4.Ip.ManualAddresses, Address),
@@ -614,7 +614,7 @@ public sealed class OperationCoordinator
             _store.Replace(currentRef, StrictJson.SerializeToBytes(record));
             // 書込み後に読み戻して記録内容を確認する。
             if (StrictJson.ParseRecord(_store.Read(currentRef)) is not CurrentRecord back || back.RecordId != record.RecordId)
-                throw new Storage.StorageException("現在状態の読戻しが一致しません");
+                throw new StorageException("現在状態の読戻しが一致しません");
         }
     }
 

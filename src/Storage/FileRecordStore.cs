@@ -12,7 +12,6 @@ public sealed class FileRecordStore : IRecordStore
     /// </summary>
     private const int RecallOnDataAccess = 0x400000;
     private const int RecallOnOpen = 0x40000;
-    private const FileAttributes Offline = FileAttributes.Offline;
 
     public StorageLayout Layout { get; }
 
@@ -213,7 +212,7 @@ public sealed class FileRecordStore : IRecordStore
     private static void RejectPlaceholder(string path)
     {
         var attributes = File.GetAttributes(path);
-        if (((int)attributes & (RecallOnDataAccess | RecallOnOpen)) != 0 || (attributes & Offline) != 0)
+        if (((int)attributes & (RecallOnDataAccess | RecallOnOpen)) != 0 || (attributes & FileAttributes.Offline) != 0)
             throw new StorageException("クラウドのみ(未ダウンロード)の記録は使えません。同期を待ってください: " + path);
     }
 

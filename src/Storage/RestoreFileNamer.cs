@@ -14,7 +14,7 @@ public sealed class RestoreFileNamer
     }
 
     // 同名が既にあれば時刻を取り直して名前を作り直す。
-    public (string, DateTimeOffset) Publish(string pcId, string toolId, Func<DateTimeOffset, byte[]> bodyFor)
+    public (string RelativeRef, DateTimeOffset CapturedAt) Publish(string pcId, string toolId, Func<DateTimeOffset, byte[]> bodyFor)
     {
         // Only RecordExistsException is retried; every other failure propagates at once. The body
         // is rebuilt for each attempt with the same timestamp as its name.
