@@ -8,12 +8,12 @@ namespace Privevio.NicState.Contracts;
 public sealed record ComparisonScopeEntry
 {
     /// <summary>
-    /// Display identifier for the target NIC.
+    /// Id (lowercase UUID) of the target NIC.
     /// </summary>
     public required string NicId { get; init; }
 
     /// <summary>
-    /// List of snapshot field names to compare. Common values: Ipv6Enabled, AddressMode, DnsServers.
+    /// Keys to compare, from <see cref="ComparisonFields"/>, for example ipv4/ip/dhcp.
     /// </summary>
     public required List<string> Fields { get; init; }
 }

@@ -3,12 +3,12 @@ using System.Text.Json.Serialization;
 namespace Privevio.NicState.Contracts;
 
 /// <summary>
-/// Current cache record from NicState_Current.yaml.
+/// Current state of one NIC, saved as 現在状態/&lt;pcId&gt;/&lt;nicId&gt;/latest.json and, for keep, per purpose key.
 /// </summary>
 public sealed record CurrentRecord : RecordBase
 {
     /// <summary>
-    /// Verified final_intent value from the last cache update.
+    /// Final intent of the operation that wrote this record.
     /// </summary>
     [JsonPropertyOrder(10)]
     public required string FinalIntent { get; init; }

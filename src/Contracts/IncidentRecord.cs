@@ -4,18 +4,18 @@ using System.Text.Json.Serialization;
 namespace Privevio.NicState.Contracts;
 
 /// <summary>
-/// Incident resource record from NicState_Incident_*.yaml.
+/// Incident record, saved as 未解決事象/&lt;pcId&gt;/&lt;issueId&gt;.json.
 /// </summary>
 public sealed record IncidentRecord : RecordBase
 {
     /// <summary>
-    /// Incident identifier in the format ns-YYYY-NNNN.
+    /// Incident identifier, a lowercase UUID.
     /// </summary>
     [JsonPropertyOrder(10)]
     public required string IssueId { get; init; }
 
     /// <summary>
-    /// List of NIC display identifiers (Nic_001 or friendly name) for the monitored NICs.
+    /// Ids (lowercase UUIDs) of the operation's target NICs.
     /// </summary>
     [JsonPropertyOrder(11)]
     public required List<string> NicIds { get; init; }
@@ -33,13 +33,13 @@ public sealed record IncidentRecord : RecordBase
     public required string LastCheckedAt { get; init; }
 
     /// <summary>
-    /// Current drift status. Common values: open, closed.
+    /// Incident status; see <see cref="IncidentStatuses"/>.
     /// </summary>
     [JsonPropertyOrder(14)]
     public required string Status { get; init; }
 
     /// <summary>
-    /// Semantic cause. Common values: StateDrift, ExternalChange, ExternalChangeBlocked.
+    /// Cause; see <see cref="IncidentCauses"/>.
     /// </summary>
     [JsonPropertyOrder(15)]
     public required string Cause { get; init; }
@@ -57,7 +57,7 @@ public sealed record IncidentRecord : RecordBase
     public required string RestoreRef { get; init; }
 
     /// <summary>
-    /// Last action taken on this incident. Common values: reapplied, blocked, observation_ended.
+    /// Last action taken on this incident, as text shown to the user.
     /// </summary>
     [JsonPropertyOrder(18)]
     public required string LastAction { get; init; }

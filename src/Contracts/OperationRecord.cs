@@ -4,19 +4,18 @@ using System.Text.Json.Serialization;
 namespace Privevio.NicState.Contracts;
 
 /// <summary>
-/// NIC behavior mode record (NicState_Operation_*.yaml).
-/// Records the managed state that Reapply restores.
+/// Operation record, saved as 現在状態/&lt;pcId&gt;/作業中/&lt;operationId&gt;.json until the operation is completed.
 /// </summary>
 public sealed record OperationRecord : RecordBase
 {
     /// <summary>
-    /// Operation mode. Common values: managed, maintenance.
+    /// Operation state; see <see cref="OperationStates"/>.
     /// </summary>
     [JsonPropertyOrder(10)]
     public required string State { get; init; }
 
     /// <summary>
-    /// List of NIC identifiers (Nic_001 or friendly name) targeted by this record.
+    /// Ids (lowercase UUIDs) of the NICs targeted by this record.
     /// </summary>
     [JsonPropertyOrder(11)]
     public required List<string> TargetNicIds { get; init; }
@@ -28,7 +27,7 @@ public sealed record OperationRecord : RecordBase
     public required string RestoreRef { get; init; }
 
     /// <summary>
-    /// Verified final_intent value applied to all target NICs.
+    /// Final intent (see <see cref="FinalIntents"/>) applied to all target NICs.
     /// </summary>
     [JsonPropertyOrder(13)]
     public required string FinalIntent { get; init; }
